@@ -54,7 +54,7 @@ namespace UnityEngine
         {
             this.name = name;
             Engine.objects.Add(this);
-            transform = AddComponent<Transform>();
+            components.Add(transform = new Transform { gameObject = this });
         }
 
         public Transform transform { get; }
