@@ -37,7 +37,7 @@ namespace PlayFab
             if (account == null && request.CreateAccount) accounts.Add(account = new Account { CustomId = request.CustomId });
             if (account == null) { Fail(errorCallback, PlayFabErrorCode.AccountNotFound, "No account has this custom ID"); return; }
             player = account;
-            resultCallback(new LoginResult { PlayFabId = player.PlayFabId });
+            resultCallback(new LoginResult());
         }
 
         // RequireBothUsernameAndEmail is false in src/, so no username is asked for.
@@ -53,7 +53,7 @@ namespace PlayFab
             var account = accounts.Find(a => a.Email != null && a.Email == request.Email && a.Password == request.Password);
             if (account == null) { Fail(errorCallback, PlayFabErrorCode.InvalidEmailOrPassword, "Invalid email address or password"); return; }
             player = account;
-            resultCallback(new LoginResult { PlayFabId = player.PlayFabId });
+            resultCallback(new LoginResult());
         }
 
         public static void AddUsernamePassword(AddUsernamePasswordRequest request, Action<AddUsernamePasswordResult> resultCallback, Action<PlayFabError> errorCallback)
@@ -118,7 +118,7 @@ namespace PlayFab.ClientModels
     public class GetPlayerCombinedInfoRequestParams { public bool GetPlayerProfile; }
     public class LoginWithCustomIDRequest { public string CustomId; public bool CreateAccount; public GetPlayerCombinedInfoRequestParams InfoRequestParameters; }
     public class LoginWithEmailAddressRequest { public string Email, Password; }
-    public class LoginResult { public string PlayFabId; }
+    public class LoginResult { }
     public class RegisterPlayFabUserRequest { public string Email, Password; public bool RequireBothUsernameAndEmail; }
     public class RegisterPlayFabUserResult { public string PlayFabId; }
     public class AddUsernamePasswordRequest { public string Username, Email, Password; }
