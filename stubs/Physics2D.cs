@@ -9,7 +9,7 @@ namespace UnityEngine
         public float gravityScale = 1f;
         public float linearDamping;
         public Vector2 linearVelocity;
-        public float angularVelocity; // degrees per second
+        float angularVelocity; // degrees per second
         Vector2 force;
         float torque;
 
