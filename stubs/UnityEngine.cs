@@ -64,7 +64,7 @@ namespace UnityEngine
         {
             bool was = activeInHierarchy;
             active = value;
-            if (!was && activeInHierarchy) foreach (var go in Tree().Where(g => g.activeInHierarchy).ToList()) go.components.ForEach(Engine.Enable);
+            if (!was && activeInHierarchy) Engine.Wake(Tree());
         }
 
         public T AddComponent<T>() where T : Component, new() => (T)Attach(new T());
@@ -184,7 +184,13 @@ namespace UnityEngine
             loading = true;
             build();
             loading = false;
-            foreach (var go in objects.Where(g => g.activeInHierarchy).ToList()) go.components.ForEach(Enable);
+            Wake(objects);
+        }
+
+        // Awake and OnEnable for the active ones, on a copy, since these may add objects.
+        internal static void Wake(IEnumerable<GameObject> gameObjects)
+        {
+            foreach (var go in gameObjects.Where(g => g.activeInHierarchy).ToList()) go.components.ForEach(Enable);
         }
 
         // One frame: the time, Start for new scripts, the fixed steps that fall due, Update, the coroutines

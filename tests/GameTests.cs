@@ -16,7 +16,6 @@ using Object = UnityEngine.Object;
 // host does: commands, frames and what the screen shows.
 public class GameTests
 {
-    static readonly string[] ranks = "2 3 4 5 6 7 8 9 10 J Q K A".Split(' ');
     readonly string startLog;
 
     public GameTests()
@@ -41,9 +40,10 @@ public class GameTests
     static CardController Spawn(string card, Vector3 position)
     {
         var game = GameManager.instance;
-        int suit = "DCHS".IndexOf(card[^1]), rank = Array.IndexOf(ranks, card[..^1]) + 2;
+        var suits = new[] { game.diamonds, game.clubs, game.hearts, game.spades };
+        int suit = Array.FindIndex(suits, s => s.Any(face => face.name == card)), rank = Array.FindIndex(suits[suit], face => face.name == card) + 2;
         var controller = Object.Instantiate(game.cardPrefab, position, Quaternion.identity).GetComponent<CardController>();
-        controller.Init(suit, rank, new[] { game.diamonds, game.clubs, game.hearts, game.spades }[suit][rank - 2], game.cardBackImage);
+        controller.Init(suit, rank, suits[suit][rank - 2], game.cardBackImage);
         return controller;
     }
 
