@@ -183,8 +183,7 @@ public class GameManager : MonoBehaviour
         result => {
             Debug.Log("账号绑定成功!");
             // The display name is updated only after the username and password were linked
-            // successfully. The player is marked as registered only when this second call also
-            // succeeds.
+            // successfully. The player is registered from then on, even if this second call fails.
             UpdateDisplayName(usernameInput.text);
         }, 
         error => {
@@ -209,7 +208,13 @@ public class GameManager : MonoBehaviour
                 // 注册成功后直接打开排行榜
                 OnLeaderboardClicked();
             },
-            err => Debug.LogError("改名失败: " + err.GenerateErrorReport())
+            err =>
+            {
+                Debug.LogError("改名失败: " + err.GenerateErrorReport());
+                // The account is linked already, so registering again would fail: mark it registered.
+                OnPlayFabRegistered();
+                ShowError("Registered, but the name was not set.");
+            }
         );
     }
 

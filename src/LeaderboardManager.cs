@@ -54,6 +54,12 @@ public class LeaderboardManager : MonoBehaviour
             Debug.LogWarning("!!! 排行榜数据为空。可能是刚上传还没刷新，或没有玩过挑战模式。");
         }
 
+        // Cleared again: an earlier request's answer may have added rows since GetLeaderboard cleared them
+        foreach (Transform child in rowsParent)
+        {
+            Destroy(child.gameObject);
+        }
+
         foreach (var item in result.Leaderboard)
         {
             GameObject newRow = Instantiate(rowPrefab, rowsParent);
