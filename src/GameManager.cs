@@ -650,9 +650,9 @@ public class GameManager : MonoBehaviour
             // The ace-low straight A-5-4-3-2 is caught here, because the max-minus-min test above
             // gives 14 - 2 = 12 and misses it. The ace plays low here, so it moves behind the two
             // and the five, the straight's top card, comes to sorted[0].
-            bool isA15432 = (sorted[0].rank == 14) && 
-                            (sorted[1].rank == 5 && sorted[2].rank == 4 && sorted[3].rank == 3 && sorted[4].rank == 2);
-            if (isA15432) { isStraight = true; sorted.Add(sorted[0]); sorted.RemoveAt(0); }
+            bool isAceLowStraight = (sorted[0].rank == 14) && 
+                                    (sorted[1].rank == 5 && sorted[2].rank == 4 && sorted[3].rank == 3 && sorted[4].rank == 2);
+            if (isAceLowStraight) { isStraight = true; sorted.Add(sorted[0]); sorted.RemoveAt(0); }
         }
 
         // 花色分，仅用于破除最后的平局
