@@ -20,7 +20,7 @@ public class GameManager : MonoBehaviour
         public Sprite sprite;
     }
 
-    [Header("UI - 注册面板 (新功能)")]
+    [Header("UI - 注册面板")]
     public GameObject registerPanel;        // 注册/绑定账号的弹窗
     public TMP_InputField emailInput;       // 邮箱输入框
     public TMP_InputField passwordInput;    // 密码输入框
