@@ -24,7 +24,7 @@ namespace UnityEngine
             angularVelocity += torque * Mathf.Rad2Deg * dt;
             force = default;
             torque = 0;
-            transform.position += (Vector3)(linearVelocity * dt);
+            transform.position += linearVelocity * dt;
             transform.rotation = Quaternion.Euler(0, 0, transform.rotation.eulerAngles.z + angularVelocity * dt);
         }
     }
