@@ -278,9 +278,9 @@ public class GameTests
             Assert.True(Score(result) < above, $"{hand} scores {Score(result)}, not under {above}");
             above = Score(result);
         }
-        var short_ = Play("AS KS");
-        Assert.Contains("Not Enough Cards", short_);
-        Assert.Equal(0f, Score(short_));
+        var notEnough = Play("AS KS");
+        Assert.Contains("Not Enough Cards", notEnough);
+        Assert.Equal(0f, Score(notEnough));
     }
 
     [Fact]
